@@ -7,10 +7,6 @@ using System.Diagnostics;
 
 namespace BelneVel.Tas
 {
-    public delegate void ConnectedDelegate(TasClient client);
-    public delegate void DisconnectedDelegate(TasClient client);
-    public delegate void LineReceivedDelegate(TasClient client, string strReceivedLine);
-
     public class TasClient
     {
         /// <summary>
@@ -73,7 +69,14 @@ namespace BelneVel.Tas
             // Created once and reused for every BeginRead so each completed read chains to the
             // next.
             m_ReceiveCallback = new AsyncCallback(DoReceive);
+        }
 
+        /// <summary>
+        /// Raises ConnectedEvent and starts reading; called once the owner has subscribed to the
+        /// events, so no message arrives before its handler.
+        /// </summary>
+        public void Start()
+        {
             // by now we already have a valid connection 
             if (_connectedEvent != null)
                 _connectedEvent(this);
@@ -131,7 +134,8 @@ namespace BelneVel.Tas
 
 
         /// <summary>
-        /// Only SocketException is caught here; any other exception reaches the caller.
+        /// A write to a lost connection (IOException) is traced and dropped; any other exception
+        /// reaches the caller.
         /// </summary>
         public void Send(string t)
         {
@@ -141,16 +145,16 @@ namespace BelneVel.Tas
                 {
                     // The writer is never disposed, because disposing it would also close the
                     // shared network stream.
-                    StreamWriter stwrRobotProgStr = new StreamWriter(m_TcpClient.GetStream(), ASCIIEncoding.Default);
+                    StreamWriter stwrRobotProgStr = new StreamWriter(m_TcpClient.GetStream(), ASCIIEncoding.ASCII);
                     stwrRobotProgStr.Write(t);
                     stwrRobotProgStr.Flush();
                 }
             }
-            catch (SocketException exception)
+            catch (IOException exception)
             {
                 if (TraceSwitches.General.TraceError)
                 {
-                    string strErrorMessage = String.Format("Tas Send() failed! \n {0} ErrorCode: {1}", exception.Message, exception.ErrorCode);
+                    string strErrorMessage = String.Format("Tas Send() failed! \n {0} ErrorCode: {1}", exception.Message, exception.HResult);
                     Trace.WriteLine(strErrorMessage);
                 }
             }

@@ -1453,10 +1453,10 @@ namespace BelneVel.Tas
                         if (found != -1)
                         {
                             number = i + 1;
-                            csResult.Append(((short)0).ToString());
                             break;
                         }
                     }
+                    csResult.Append(((short)0).ToString());
                 }
                 else
                 {

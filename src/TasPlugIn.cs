@@ -10,8 +10,6 @@ using System.Text;
 
 using BelneVel.KRCModel;
 using BelneVel.KRCInterpreter;
-using BelneVel.KRFInterpreter;
-using BelneVel.KRCDiagnostics;
 using BelneVel.KRCModel.Robot;
 using BelneVel.PlugIn;
 
@@ -250,7 +248,9 @@ namespace BelneVel.Tas
 					c.DisconnectedEvent += new DisconnectedDelegate(this.OnDisconnected);
 					c.LineReceivedEvent += new LineReceivedDelegate(this.OnLineReceivedAsync);
 
-					m_Clients.Add(c.ID, c);
+					lock (m_Clients)
+						m_Clients.Add(c.ID, c);
+					c.Start();
 
 					// UpdateStatus nur vom UI-Thread her aufrufen, sonst dead-lock mit wait_any von mail_file_exists
 					if (InvokeRequired)
@@ -327,7 +327,8 @@ namespace BelneVel.Tas
 				{
 					UpdateStatus("Disconnected: " + c.ID);
 				}
-				m_Clients.Remove(c.ID);	
+				lock (m_Clients)
+					m_Clients.Remove(c.ID);	
 			}
 			catch (Exception e)
 			{
@@ -426,6 +427,8 @@ namespace BelneVel.Tas
 		{
 			DateTime date = DateTime.UtcNow;
 
+			// Clients connect and disconnect on other threads
+			lock (m_Clients)
 			foreach (DictionaryEntry client in m_Clients)
 			{
 				string strTimeStamp = date.ToLongTimeString() + "\'" + date.Millisecond.ToString();
