@@ -162,6 +162,26 @@ namespace BelneVel.Tas.Tests
 		}
 
 		[Fact]
+		public void BofStatusBarAnswersLocksInterpretersAndDrives()
+		{
+			Robot robot = m_Hmi.Form.Model.Robot;
+			Assert.Equal("137>0\u00010\u00010\u0001#P_STOP\u00011\u0001#P_ACTIVE", Send("137>"));
+			m_Hmi.Ui(() =>
+			{
+				robot.Interpreters[0].ProgramState = ProgramStates.Reset;
+				robot.Interpreters[1].ProgramState = ProgramStates.Free;
+				robot.DrivesReady = false;
+			});
+			Assert.Equal("137>0\u00010\u00010\u0001#P_RESET\u00010\u0001#P_FREE", Send("137>"));
+			m_Hmi.Ui(() =>
+			{
+				robot.Interpreters[0].ProgramState = ProgramStates.Stop;
+				robot.Interpreters[1].ProgramState = ProgramStates.Active;
+				robot.DrivesReady = true;
+			});
+		}
+
+		[Fact]
 		public void MessageWindowCommandsAnswerItsState()
 		{
 			MessageWindow messages = Display<MessageWindow>();
