@@ -1188,20 +1188,112 @@ namespace BelneVel.Tas
             #endregion
 
             #region public void BofDirCount(TasCmdIdentifier cmdIdentifier)
+            /// <summary>
+            /// Status 0 plus the number of entries when a file handler exists. Otherwise status -1
+            /// with no further field.
+            /// </summary>
             public void BofDirCount(TasCmdIdentifier cmdIdentifier)
             {
+                StringBuilder csResult = new StringBuilder();
+                csResult.Append(cmdIdentifier.ID.ToString());
+                csResult.Append('>');
+                IPlugInLoader plugInLoader = (IPlugInLoader)this.m_PlugIn.KRCModel.GetService
+                    (typeof(IPlugInLoader));
+                PlugInData plugInData = plugInLoader.GetPrimaryPlugIn(PlugInRole.FILE_MANAGER);
+                IFileHandler dirHandler = plugInData.PlugIn as IFileHandler;
+
+                if (dirHandler != null)
+                {
+                    csResult.Append(((short)0).ToString());
+                    csResult.Append('\x0001');
+                    csResult.Append(dirHandler.Entries.Length.ToString());
+                }
+                else
+                {
+                    csResult.Append(((short)-1).ToString());
+                }
+                csResult.Append('\x0004'); // end of transmission
+                this.m_PlugIn.RespondToTasClients(csResult.ToString());
             }
             #endregion
 
             #region public void BofDirLine(TasCmdIdentifier cmdIdentifier)
+            /// <summary>
+            /// Finds the first entry whose name equals Params[0], ignoring case. Reply is its
+            /// 1-based line, or 0.
+            /// </summary>
             public void BofDirLine(TasCmdIdentifier cmdIdentifier)
             {
+                int res = 0;
+                IPlugInLoader plugInLoader = (IPlugInLoader)this.m_PlugIn.KRCModel.GetService
+                    (typeof(IPlugInLoader));
+                PlugInData plugInData = plugInLoader.GetPrimaryPlugIn(PlugInRole.FILE_MANAGER);
+                IFileHandler dirHandler = plugInData.PlugIn as IFileHandler;
+                if (dirHandler != null)
+                {
+                    string[] entries = dirHandler.Entries;
+                    for (int i = 0; i < entries.Length; i++)
+                    {
+                        if (string.Compare(entries[i], cmdIdentifier.Params[0], true) == 0)
+                        {
+                            res = i + 1;
+                            break;
+                        }
+                    }
+                }
+                StringBuilder csResult = new StringBuilder();
+                csResult.Append(cmdIdentifier.ID.ToString());
+                csResult.Append('>');
+                csResult.Append(((short)0).ToString());
+                csResult.Append('\x0001');
+                csResult.Append(res.ToString());
+                csResult.Append('\x0004'); // end of transmission
+                this.m_PlugIn.RespondToTasClients(csResult.ToString());
             }
             #endregion
 
             #region public void BofDirSelected(TasCmdIdentifier cmdIdentifier)
+            /// <summary>
+            /// Reports the 1-based position of the selected entry in the file handler's list.
+            /// Otherwise status -1 with position 0.
+            /// </summary>
             public void BofDirSelected(TasCmdIdentifier cmdIdentifier)
             {
+                int nSel = -1;
+                IPlugInLoader plugInLoader = (IPlugInLoader)this.m_PlugIn.KRCModel.GetService
+                    (typeof(IPlugInLoader));
+                PlugInData plugInData = plugInLoader.GetPrimaryPlugIn(PlugInRole.FILE_MANAGER);
+                IFileHandler dirHandler = plugInData.PlugIn as IFileHandler;
+                if (dirHandler != null)
+                {
+                    string selText = dirHandler.GetSelection(false, true);
+                    string[] entries = dirHandler.Entries;
+                    for (int i = 0; i < entries.Length; ++i)
+                    {
+                        if (entries[i] == selText)
+                        {
+                            nSel = i + 1;
+                            break;
+                        }
+                    }
+                }
+                StringBuilder csResult = new StringBuilder();
+                csResult.Append(cmdIdentifier.ID.ToString());
+                csResult.Append('>');
+                if (nSel > -1)
+                {
+                    csResult.Append(((short)0).ToString());
+                    csResult.Append('\x0001');
+                    csResult.Append(nSel.ToString());
+                }
+                else
+                {
+                    csResult.Append(((short)-1).ToString());
+                    csResult.Append('\x0001');
+                    csResult.Append(((int)0).ToString());
+                }
+                csResult.Append('\x0004'); // end of transmission
+                this.m_PlugIn.RespondToTasClients(csResult.ToString());
             }
             #endregion
 
@@ -1289,6 +1381,16 @@ namespace BelneVel.Tas
                     throw new Exception
                         ("TasCmdImp.BofVarCor: Could not get command impl type!");
                 }
+
+                FieldInfo fieldVarCorrection = statusKeyTesterType.GetField("varCorrection",
+                    BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                if (fieldVarCorrection == null)
+                {
+                    throw new Exception("TasCmdImp.BofVarCor: Could not get varCorrection member!");
+                }
+
+                Control varCorrection = fieldVarCorrection.GetValue(m_PlugIn.KRCModel.Commands) as Control;
+                VarCorrectActive = (varCorrection != null) && varCorrection.Visible;
 
                 StringBuilder csResult = new StringBuilder();
                 csResult.Append(cmdIdentifier.ID.ToString());

@@ -3,6 +3,7 @@
 // file manager (BelneVel.PlugIn.FileHandler). Only what the plug-in and the stand-in HMI use.
 using System;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 
 using BelneVel.KRCModel.Messages;
@@ -45,6 +46,10 @@ namespace BelneVel.PlugIn.FileHandler
 {
 	public interface IFileHandler
 	{
+		/// <summary>
+		/// The names that the file manager shows, in order.
+		/// </summary>
+		string[] Entries { get; }
 		string GetSelection(bool withPath, bool withExtension);
 	}
 }
@@ -181,6 +186,11 @@ namespace BelneVel.Hmi
 			{
 				List.Items.Add(Path.GetFileName(entry));
 			}
+		}
+
+		public string[] Entries
+		{
+			get { return List.Items.Cast<string>().ToArray(); }
 		}
 
 		public string GetSelection(bool withPath, bool withExtension)

@@ -81,6 +81,7 @@ namespace BelneVel.Hmi
 			Commands.leftStatusKeyBar.Dock = DockStyle.Top;
 			Commands.rightStatusKeyBar.Dock = DockStyle.Top;
 			Controls.AddRange(new Control[] { m_Displays, Commands.rightStatusKeyBar, Commands.leftStatusKeyBar });
+			m_Displays.Controls.Add(Commands.varCorrection);
 
 			string[] menu = { "File", "Program", "Configure", "Monitor", "Setup", "Commands", "Help" };
 			for (int i = 0; i < menu.Length; i++)

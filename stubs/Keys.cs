@@ -1,6 +1,6 @@
 // Stand-in for the HMI's key controls (BelneVel.AxControls, BelneVel.AxMoveStatKeyLib) and for its
-// Commands object, whose parts the plug-in finds by field name: the menu and soft-key bars and the
-// left and right status key bars.
+// Commands object, whose parts the plug-in finds by field name: the menu and soft-key bars, the
+// left and right status key bars, and the variable correction window.
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
@@ -159,5 +159,6 @@ namespace BelneVel.Hmi
 		public KeyBar softKeyBar = new KeyBar();
 		public LeftStatusKeyBar leftStatusKeyBar = new LeftStatusKeyBar();
 		public RightStatusKeyBar rightStatusKeyBar = new RightStatusKeyBar();
+		public GroupBox varCorrection = new GroupBox { Text = "Variable correction", Visible = false };
 	}
 }

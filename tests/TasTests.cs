@@ -255,6 +255,38 @@ namespace BelneVel.Tas.Tests
 		}
 
 		[Fact]
+		public void BofDirCountCountsTheEntries()
+		{
+			Assert.Equal("161>0\u00013", Send("161>"));
+		}
+
+		[Fact]
+		public void BofDirSelectedAnswersTheSelectedLine()
+		{
+			FileManager files = Display<FileManager>();
+			Assert.Equal("163>-1\u00010", Send("163>"));
+			m_Hmi.Ui(() => files.List.SelectedIndex = 1);
+			Assert.Equal("163>0\u00012", Send("163>"));
+			m_Hmi.Ui(() => files.List.SelectedIndex = -1);
+		}
+
+		[Fact]
+		public void BofDirLineFindsTheEntryByName()
+		{
+			Assert.Equal("164>0\u00012", Send("164>cell.SRC"));
+			Assert.Equal("164>0\u00010", Send("164>Cell"));
+		}
+
+		[Fact]
+		public void BofVarCorAnswersWhetherTheWindowIsShown()
+		{
+			Assert.Equal("178>0\u00010", Send("178>"));
+			m_Hmi.Ui(() => m_Hmi.Form.Commands.varCorrection.Show());
+			Assert.Equal("178>0\u00011", Send("178>"));
+			m_Hmi.Ui(() => m_Hmi.Form.Commands.varCorrection.Hide());
+		}
+
+		[Fact]
 		public void ViewCommandsAnswerTheLayout()
 		{
 			Assert.Equal("195>0\u00011", Send("195>"));
@@ -281,6 +313,8 @@ namespace BelneVel.Tas.Tests
 				Assert.Equal("150>-1\u00010", Send("150>KSS"));
 				Assert.Equal("180>0\u00010\u00010\u00010\u00010\u0001\u0001\u00010\u0001", Send("180>"));
 				Assert.Equal("160>0\u00010", Send("160>"));
+				Assert.Equal("161>-1", Send("161>"));
+				Assert.Equal("163>-1\u00010", Send("163>"));
 				Assert.Equal("195>0\u00010", Send("195>"));
 			}
 			finally
