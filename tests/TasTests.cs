@@ -68,13 +68,14 @@ namespace BelneVel.Tas.Tests
 			{
 				new TasTestClient().Dispose();
 				Thread.Sleep(300);
-				for (int i = 0; i < 2; i++)
+				foreach (string message in new[] { "206>1", "135>", "206>0" })
 				{
-					first.Write("135>\u0004");
-					Assert.Equal("135>0\u00012", first.Read());
-					Assert.Equal("135>0\u00012", second.Read());
+					first.Write(message + "\u0004");
+					Assert.Equal(first.Read(), second.Read());
 				}
 			}
+			// The status list has one Out line for each client that the reply went to.
+			Assert.Equal(2, StatusLines().Count(line => line.Contains(" Out: 135>0\u00012")));
 		}
 
 		[Fact]
