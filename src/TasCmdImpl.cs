@@ -987,6 +987,7 @@ namespace BelneVel.Tas
                 bool bErr = false;
                 csResult.Append(((short)0).ToString());
                 csResult.Append('\x0001');
+                int nFieldsStart = csResult.Length;
 
                 IPlugInLoader plugInLoader = (IPlugInLoader)this.m_PlugIn.KRCModel.GetService
                         (typeof(IPlugInLoader));
@@ -1065,6 +1066,8 @@ namespace BelneVel.Tas
                 // At this moment a pointer is valid but not all information is available!
                 if (bErr)
                 {
+                    // The error block replaces any fields appended before the error was found.
+                    csResult.Length = nFieldsStart;
                     csResult.Append(((int)0).ToString());
                     csResult.Append('\x0001');
                     csResult.Append(0.ToString());

@@ -27,7 +27,7 @@ namespace BelneVel.Tas
 			GetKeyboardState (keys);
 
 			// A low-order bit of 1 marks a toggle key as on.
-			if (keys[0x90] == 0x01)
+			if ((keys[0x90] & 0x01) == 0x01)
 				return 1;
 
 			return 0;
@@ -41,7 +41,7 @@ namespace BelneVel.Tas
 			//Retrieve the current keyboard state
 			GetKeyboardState (keys);
 
-			if (keys[0x14] == 1)
+			if ((keys[0x14] & 0x01) == 1)
 				return 1;
 			return 0;
 		} // end of getCurrentCapsKeyState()

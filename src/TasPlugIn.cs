@@ -230,8 +230,9 @@ namespace BelneVel.Tas
 		{
 			try
 			{
-				m_TcpListener = new System.Net.Sockets.TcpListener(PORT_ID);
+				m_TcpListener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, PORT_ID);
 				// Nur Port 5223 aktiv
+				// Bound to loopback, so only clients on this machine can send commands.
 				m_TcpListener.Start();
 
 				if (TraceSwitches.General.TraceInfo)

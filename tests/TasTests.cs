@@ -1,5 +1,7 @@
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
@@ -53,6 +55,13 @@ namespace BelneVel.Tas.Tests
 			Assert.Equal(CmdBarMode.Hidden, plugIn.CommandBarMode);
 			Assert.True(m_Hmi.Ui(() => plugIn.Visible));
 			Assert.Equal("135>0\u00012", Send("135>"));
+			// It listens on loopback only: this machine's network addresses are refused.
+			foreach (IPAddress address in NetworkInterface.GetAllNetworkInterfaces()
+				.SelectMany(n => n.GetIPProperties().UnicastAddresses).Select(a => a.Address)
+				.Where(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a)))
+			{
+				Assert.Throws<SocketException>(() => new TcpClient(address.ToString(), 5223));
+			}
 
 			m_Hmi.Ui(() => m_Hmi.Form.Close());
 			Assert.True(plugIn.IsDisposed);
@@ -238,6 +247,10 @@ namespace BelneVel.Tas.Tests
 			Focus(Display<FileManager>());
 			Assert.StartsWith("180>0\u00012\u00010\u0001", Send("180>"));
 			m_Hmi.Ui(() => editor.DebugMode = DebugModes.Nothing);
+			// Any other edit mode answers the error block alone.
+			m_Hmi.Ui(() => editor.EditMode = EditModes.Expert);
+			Assert.Equal("180>0\u00010\u00010\u00010\u00010\u0001\u0001\u00010\u0001", Send("180>"));
+			m_Hmi.Ui(() => editor.EditMode = EditModes.Nothing);
 		}
 
 		[Fact]
